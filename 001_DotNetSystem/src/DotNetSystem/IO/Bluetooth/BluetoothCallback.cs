@@ -1,0 +1,9 @@
+namespace DormeTix.DotNet.System.IO.Bluetooth
+{
+    using global::System;
+
+    public abstract class BluetoothCallback
+    {
+        public abstract void OnScanStarted();
+    }
+}
