@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Fleck;
 using IntelHexFormatReader;
 using IntelHexFormatReader.Model;
-using DormeTix.CSharp.EmbeddedSystem.IO;
 using DormeTix.CSharp.EmbeddedSystem.Microcontroller.Compile;
 using DormeTix.CSharp.EmbeddedSystem.Microcontroller.IO;
 using DormeTix.CSharp.EmbeddedSystem.Microcontroller.IO.STK500.V1;
@@ -179,8 +178,8 @@ namespace Garvoro
             bool useNullCheck = (deviceType == DeviceType.roe);
             IMCU targetMCU = GetTargetMCU(deviceType);
 
-            bool isConnectedDevice = USBSession.ConnectedPortSession.ContainsKey(portName);
-            USBSession session = null;
+            IxvaNia.IO.SerialPortSession session = IxvaNia.IO.SerialPortSession.GetConnectedSession(portName);
+            bool isConnectedDevice = session != null;
             bool result = false;
 
             _uploader = new STK501(targetMCU);
@@ -188,8 +187,7 @@ namespace Garvoro
             {
                 if (isConnectedDevice)
                 {
-                    session = USBSession.ConnectedPortSession[portName];
-                    session.Close(isDispose: false);
+                    session.DisconnectForUpload();
                     Thread.Sleep(100);
                 }
 
@@ -257,7 +255,7 @@ namespace Garvoro
                 if (isConnectedDevice)
                 {
                     Thread.Sleep(100);
-                    session.Open(portName, baudrate);
+                    session.ReconnectAfterUpload(portName, (DormeTix.DotNet.System.IO.Baudrate)baudrate);
                 }
             }
             else

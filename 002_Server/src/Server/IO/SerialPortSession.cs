@@ -6,6 +6,7 @@ using IxvaNia.Extensions;
 using IxvaNia.IO.Bundle;
 using IxvaNia.JsonRpc;
 using System.Text.Json;
+using SimpleSerialPort = DormeTix.DotNet.System.IO.Ports.SimpleSerialPort;
 
 namespace IxvaNia.IO
 {

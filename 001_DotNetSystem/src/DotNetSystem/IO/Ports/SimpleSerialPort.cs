@@ -11,7 +11,6 @@ namespace DormeTix.DotNet.System.IO.Ports
     using global::System.Text.RegularExpressions;
     using global::System.Threading;
     using global::System.Threading.Tasks;
-    using DormeTix.DotNet.System.Text;
     using Microsoft.Management.Infrastructure;
     using DormeTix.DotNet.System.Collections;
 

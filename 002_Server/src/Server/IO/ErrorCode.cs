@@ -1,0 +1,7 @@
+namespace IxvaNia.IO
+{
+    internal enum ErrorCode
+    {
+        PeripheralConnectionLost,
+    }
+}

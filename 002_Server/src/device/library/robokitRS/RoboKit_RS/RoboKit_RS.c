@@ -1,0 +1,1 @@
+#include "RoboKit_RS.h"

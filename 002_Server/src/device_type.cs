@@ -1,0 +1,11 @@
+namespace Garvoro
+{
+    internal enum DeviceType
+    {
+        none,
+        ep,
+        roboid,
+        robokitRS,
+        roe,
+    }
+}

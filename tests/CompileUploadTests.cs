@@ -1,0 +1,109 @@
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The server with its own data folder, whose compiler/avr-gcc links to Debian's AVR toolchain.
+    /// </summary>
+    public class CompileServer : ServerProcess, IDisposable
+    {
+        private static readonly string DataPath = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid().ToString("N"));
+
+        public static string CompilePath => Path.Combine(DataPath, "galbetro", "garvoro", "compile");
+
+        public CompileServer() : base(new Dictionary<string, string> { ["XDG_DATA_HOME"] = DataPath })
+        {
+            var toolchain = Path.Combine(DataPath, "galbetro", "garvoro", "compiler", "avr-gcc");
+            Directory.CreateDirectory(Path.GetDirectoryName(toolchain)!);
+            File.CreateSymbolicLink(toolchain, "/usr");
+        }
+
+        public new void Dispose()
+        {
+            base.Dispose();
+            File.Delete(Path.Combine(DataPath, "galbetro", "garvoro", "compiler", "avr-gcc"));
+            Directory.Delete(DataPath, true);
+        }
+    }
+
+    public class CompileUploadTests(CompileServer server) : IClassFixture<CompileServer>
+    {
+        private const string Blink = "#include \"RoboKit_RS.h\"\nint main(void) { DDRB |= 1 << 5; for (;;) { PORTB ^= 1 << 5; _delay_ms(500); } }";
+
+        /// <summary>The flash image that a board holds after it was given the Intel HEX lines.</summary>
+        private static byte[] Image(IEnumerable<string> hexLines)
+        {
+            var flash = Enumerable.Repeat((byte)0xFF, 32768).ToArray();
+            foreach (var record in hexLines.Select(line => Convert.FromHexString(line.Trim().Substring(1))).Where(r => r[3] == 0))
+            {
+                Array.Copy(record, 4, flash, record[1] << 8 | record[2], record[0]);
+            }
+            return flash;
+        }
+
+        private async Task<RpcClient> Compile(string sourceCode)
+        {
+            var client = await server.Connect("/scratch/compile");
+            Assert.Null(RpcClient.ErrorCode(await client.Call("compile", new { deviceId = "robokitRS", sourceCode }, 60)));
+            return client;
+        }
+
+        [Fact]
+        public async Task CompiledProgramIsUploadedToTheBoard()
+        {
+            using (var compile = await Compile(Blink))
+            {
+                foreach (var step in new[] { "Compiling", "Compiling", "Linking", "Generating" }) // main.c, then RoboKit_RS.c
+                {
+                    Assert.Equal(step, (await compile.Notification("compileStep")).GetProperty("step").GetString());
+                }
+                await compile.Notification("completed");
+            }
+            var hex = File.ReadAllLines(Path.Combine(CompileServer.CompilePath, "main.hex"));
+
+            using var board = new Board("stk500", 50);
+            using var upload = await server.Connect("/scratch/upload");
+            await upload.Call("upload", new { deviceId = "robokitRS", peripheralId = board.PortName, baudrate = 115200 });
+            await upload.Notification("progress", seconds: 10);
+            await upload.Notification("completed", seconds: 10);
+            Assert.Equal(Image(hex), board.Flash);
+        }
+
+        [Fact]
+        public async Task ProgramOverTheUploadSizeIsRefused()
+        {
+            using var compile = await Compile("#include \"RoboKit_RS.h\"\n#include <avr/pgmspace.h>\n"
+                + "const unsigned char table[32300] PROGMEM = { 1 };\nvolatile int i;\n"
+                + "int main(void) { PORTB = pgm_read_byte(&table[i]); for (;;) { } }");
+            var error = await compile.Notification("error");
+            Assert.Equal("PROGRAM_SIZE_OVERFLOW", error.GetProperty("message").GetString());
+            Assert.InRange(error.GetProperty("percentage").GetDouble(), 100.01, 101.59);
+        }
+
+        [Fact]
+        public async Task EmptySourceGetsAnErrorAnswer()
+        {
+            using var compile = await server.Connect("/scratch/compile");
+            Assert.Equal(-32602, RpcClient.ErrorCode(await compile.Call("compile", new { deviceId = "robokitRS", sourceCode = "" })));
+        }
+
+        [Fact]
+        public async Task UpdateBorrowsThePortOfTheSerialSession()
+        {
+            using var board = new Board("stk500", 51);
+            using var serial = await server.Connect("/scratch/serial");
+            await serial.Call("connect", new { peripheralId = board.PortName, baudrate = 115200 });
+            await serial.Notification("connected");
+
+            using var upload = await server.Connect("/scratch/upload");
+            await upload.Call("update", new { deviceId = "robokitRS", version = "1.0.0", peripheralId = board.PortName, baudrate = 115200 });
+            await upload.Notification("completed", seconds: 10);
+            await serial.Notification("connected");
+            var firmware = Path.Combine(Board.Root, "002_Server", "src", "device", "firmware", "robokitRS.1.0.0.hex");
+            Assert.Equal(Image(File.ReadAllLines(firmware)), board.Flash);
+
+            await upload.Call("update", new { deviceId = "robokitRS", version = "0.0.1", peripheralId = board.PortName, baudrate = 115200 });
+            Assert.Equal("UPDATE_FAILED", (await upload.Notification("error")).GetProperty("message").GetString());
+        }
+    }
+}

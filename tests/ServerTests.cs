@@ -1,0 +1,65 @@
+using System.Net.WebSockets;
+using System.Text.Json;
+using Xunit;
+
+namespace Tests
+{
+    public class ServerTests(ServerProcess server) : IClassFixture<ServerProcess>
+    {
+        [Fact]
+        public async Task SerialSessionTalksToTheBoard()
+        {
+            using var board = new Board("echo", 40);
+            using var client = await server.Connect("/scratch/serial");
+            var connect = new { peripheralId = board.PortName, baudrate = 115200 };
+
+            await client.Call("discover");
+            await client.Notification("discovered", p => p.GetProperty("peripheralId").GetString() == board.PortName);
+            Assert.Null(RpcClient.ErrorCode(await client.Call("connect", connect)));
+            Assert.Equal(board.PortName, (await client.Notification("connected")).GetProperty("peripheralId").GetString());
+
+            await client.Call("send", new { message = "aGk=", encoding = "base64" });
+            var echo = new List<byte>();
+            while (echo.Count < 2)
+            {
+                echo.AddRange(Convert.FromBase64String((await client.Notification("received")).GetProperty("message").GetString()));
+            }
+            Assert.Equal("hi"u8.ToArray(), echo);
+
+            // nothing to read: the read answers when it times out, and says so
+            Assert.Null(RpcClient.ErrorCode(await client.Call("read", new { length = 1 })));
+            Assert.Equal("ReadWriteTimeout", (await client.Notification("error")).GetProperty("message").GetString());
+
+            Assert.Equal(-32600, RpcClient.ErrorCode(await client.Call("connect", connect)));
+        }
+
+        [Fact]
+        public async Task FlashDriveDiscoveryEndsWithScanStopped()
+        {
+            using var client = await server.Connect("/scratch/flashdrive");
+            await client.Call("discover");
+            await client.Call("stopDiscover");
+            await client.Notification("scanStopped");
+        }
+
+        [Theory]
+        [InlineData("/scratch/serial", "blink", "{}", -32601)]
+        [InlineData("/scratch/serial", "connect", """{"baudrate":115200}""", -32602)]
+        [InlineData("/scratch/flashdrive", "connect", """{"peripheralId":"/media/usb"}""", -32602)]
+        [InlineData("/scratch/flashdrive", "write", """{"path":"a.txt","message":"a"}""", -32600)]
+        [InlineData("/scratch/upload", "blink", "{}", -32601)]
+        [InlineData("/scratch/compile", "compile", "{}", -32500)]
+        public async Task WrongCallsGetErrorAnswers(string path, string method, string parameters, int code)
+        {
+            using var client = await server.Connect(path);
+            Assert.Equal(code, RpcClient.ErrorCode(await client.Call(method, JsonDocument.Parse(parameters).RootElement)));
+        }
+
+        [Fact]
+        public async Task UnknownPathIsClosed()
+        {
+            using var client = await server.Connect("/scratch/ble");
+            await Assert.ThrowsAsync<WebSocketException>(() => client.Call("discover"));
+        }
+    }
+}
