@@ -47,6 +47,7 @@ namespace Tests
         [InlineData("/scratch/serial", "connect", """{"baudrate":115200}""", -32602)]
         [InlineData("/scratch/flashdrive", "connect", """{"peripheralId":"/media/usb"}""", -32602)]
         [InlineData("/scratch/flashdrive", "write", """{"path":"a.txt","message":"a"}""", -32600)]
+        [InlineData("/scratch/flashdrive", "delete", """{"path":"a.txt","type":"file"}""", -32600)]
         [InlineData("/scratch/upload", "blink", "{}", -32601)]
         [InlineData("/scratch/compile", "compile", "{}", -32500)]
         public async Task WrongCallsGetErrorAnswers(string path, string method, string parameters, int code)
