@@ -9,19 +9,20 @@ namespace Tests
     {
         private static readonly string DataPath = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid().ToString("N"));
 
+        private static readonly string Toolchain = Path.Combine(DataPath, "galbetro", "garvoro", "compiler", "avr-gcc");
+
         public static string CompilePath => Path.Combine(DataPath, "galbetro", "garvoro", "compile");
 
         public CompileServer() : base(new Dictionary<string, string> { ["XDG_DATA_HOME"] = DataPath })
         {
-            var toolchain = Path.Combine(DataPath, "galbetro", "garvoro", "compiler", "avr-gcc");
-            Directory.CreateDirectory(Path.GetDirectoryName(toolchain)!);
-            File.CreateSymbolicLink(toolchain, "/usr");
+            Directory.CreateDirectory(Path.GetDirectoryName(Toolchain)!);
+            File.CreateSymbolicLink(Toolchain, "/usr");
         }
 
         public new void Dispose()
         {
             base.Dispose();
-            File.Delete(Path.Combine(DataPath, "galbetro", "garvoro", "compiler", "avr-gcc"));
+            File.Delete(Toolchain);
             Directory.Delete(DataPath, true);
         }
     }
