@@ -42,6 +42,28 @@ namespace Tests
             await client.Notification("scanStopped");
         }
 
+        [Fact]
+        public async Task FlashDriveSessionWritesOntoTheDrive()
+        {
+            var drive = Directory.CreateTempSubdirectory("usb-").FullName;
+            using var driveServer = new DriveServer(drive);
+            using var client = await driveServer.Connect("/scratch/flashdrive");
+
+            await client.Call("discover");
+            await client.Notification("discovered", p => p.GetProperty("peripheralId").GetString() == drive);
+            Assert.Null(RpcClient.ErrorCode(await client.Call("connect", new { peripheralId = drive })));
+            Assert.Equal(drive, (await client.Notification("connected")).GetProperty("peripheralId").GetString());
+
+            Assert.Null(RpcClient.ErrorCode(await client.Call("write", new { path = "project/main.txt", message = "aGk=", encoding = "base64" })));
+            Assert.Equal("hi"u8.ToArray(), File.ReadAllBytes(Path.Combine(drive, "project", "main.txt")));
+            Assert.True((await client.Call("delete", new { path = "project/main.txt", type = "file" })).GetProperty("result").GetBoolean());
+            Assert.True((await client.Call("delete", new { path = "project", type = "directory" })).GetProperty("result").GetBoolean());
+            Assert.Empty(Directory.GetFileSystemEntries(drive));
+
+            Directory.Delete(drive); // the drive is pulled out
+            Assert.Equal("PeripheralConnectionLost", (await client.Notification("error")).GetProperty("message").GetString());
+        }
+
         [Theory]
         [InlineData("/scratch/serial", "blink", "{}", -32601)]
         [InlineData("/scratch/serial", "connect", """{"baudrate":115200}""", -32602)]
@@ -62,5 +84,14 @@ namespace Tests
             using var client = await server.Connect("/scratch/ble");
             await Assert.ThrowsAsync<WebSocketException>(() => client.Call("discover"));
         }
+
+        /// <summary>
+        /// The server with stubs/usbdrive.so, which shows the folder as a plugged-in USB drive while it exists.
+        /// </summary>
+        private sealed class DriveServer(string drive) : ServerProcess(new Dictionary<string, string>
+        {
+            ["USB_DRIVE"] = drive,
+            ["LD_PRELOAD"] = Environment.GetEnvironmentVariable("LD_PRELOAD") + " " + Path.Combine(Board.Root, "stubs", "usbdrive.so"),
+        });
     }
 }
