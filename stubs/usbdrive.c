@@ -21,18 +21,17 @@ int open64(const char *path, int flags, ...)
     va_end(ap);
     if (!real_open64)
         real_open64 = (int (*)(const char *, int, ...))dlsym(RTLD_NEXT, "open64");
+    int real = real_open64(path, flags, mode);
     const char *drive = getenv("USB_DRIVE");
     struct stat st;
-    if (strcmp(path, "/proc/self/mountinfo") != 0 || !drive || stat(drive, &st) != 0 || !S_ISDIR(st.st_mode))
-        return real_open64(path, flags, mode);
+    if (real < 0 || strcmp(path, "/proc/self/mountinfo") != 0 || !drive || stat(drive, &st) != 0 || !S_ISDIR(st.st_mode))
+        return real;
 
-    int real = real_open64(path, flags, mode);
     int copy = memfd_create("mountinfo", MFD_CLOEXEC);
-    if (real < 0 || copy < 0)
+    if (copy < 0)
     {
-        if (real >= 0)
-            close(real);
-        return real < 0 ? real : copy;
+        close(real);
+        return copy;
     }
     char buffer[4096];
     ssize_t count;
