@@ -32,6 +32,8 @@ namespace Tests
 
             port.Scan();
             Assert.True(WaitFor(() => { lock (found) return found.Contains(board.PortName); }));
+            port.Scan(); // a scan asked for again while scanning starts over and finds the link anew
+            Assert.True(WaitFor(() => { lock (found) return found.Count(name => name == board.PortName) == 2; }));
             port.StopScan();
             Assert.True(WaitFor(() => stopped));
         }
@@ -73,6 +75,7 @@ namespace Tests
             port.OnError = errors.Add;
 
             port.Connect(board.PortName);
+            Assert.Equal("", port.ReadToString());
             port.Write(Data);
             Assert.Equal(Data, port.Read(Data.Length));
             Assert.Empty(errors);
@@ -90,6 +93,7 @@ namespace Tests
             port.OnError = errors.Add;
 
             port.Connect("");
+            port.Connect(board.PortName + "0");
             port.Connect(board.PortName, 1234);
             port.Write(new byte[0]);
             port.Write(Data);
@@ -99,7 +103,7 @@ namespace Tests
 
             Assert.Equal(new[]
             {
-                ErrorCode.InvalidPortName, ErrorCode.InvalidBaudRate, ErrorCode.InvalidData, ErrorCode.PortNotConnected,
+                ErrorCode.InvalidPortName, ErrorCode.ConnectionFailed, ErrorCode.InvalidBaudRate, ErrorCode.InvalidData, ErrorCode.PortNotConnected,
                 ErrorCode.PortNotConnected, ErrorCode.PortAlreadyOpened,
             }, errors);
             Assert.True(port.IsConnected);
@@ -128,6 +132,16 @@ namespace Tests
             Assert.True(port.Disconnect());
             Assert.True(disconnected);
             Assert.False(port.Disconnect());
+
+            // the timeout set before connecting is the one the port reads with
+            var quiet = new OlderSerialPort { UseAutoRead = false, ReadTimeout = 200 };
+            Assert.True(quiet.Connect(board.PortName));
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Null(quiet.Read());
+            Assert.InRange(watch.ElapsedMilliseconds, 100, 2000);
+            Assert.True(quiet.Disconnect());
+            Assert.Null(quiet.Read());
+            Assert.False(quiet.Connect(board.PortName + "0"));
         }
     }
 }

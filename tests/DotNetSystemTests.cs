@@ -106,6 +106,10 @@ namespace Tests
             Assert.True(await SimpleFileSystem.CopyToAsync(file, copy));
             Assert.StartsWith("héllo\n", await SimpleFileSystem.ReadToEndAsync(copy));
             Assert.False(await SimpleFileSystem.CopyToAsync(file, copy));
+            var binary = new byte[] { 0xff, 0x00, 0xfe, 0x0a };
+            File.WriteAllBytes(file, binary);
+            Assert.True(await SimpleFileSystem.CopyToAsync(file, copy + ".bin"));
+            Assert.Equal(binary, File.ReadAllBytes(copy + ".bin"));
             Assert.False(await SimpleFileSystem.WriteAsync(file, "x", FileMode.CreateNew));
             Assert.False(SimpleFileSystem.Write(file, "x", FileMode.CreateNew));
             Assert.False(SimpleFileSystem.Write("", "x"));

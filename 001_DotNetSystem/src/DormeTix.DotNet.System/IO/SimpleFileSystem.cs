@@ -528,12 +528,15 @@ namespace DormeTix.DotNet.System.IO
         {
             try
             {
-                var result = await ReadToEndAsync(sourcePath);
-                var isSucceed = !string.IsNullOrEmpty(result);
+                var result = await File.ReadAllBytesAsync(sourcePath);
+                var isSucceed = result.Length > 0;
 
                 if (isSucceed)
                 {
-                    isSucceed = await WriteAsync(targetPath, result, FileMode.CreateNew);
+                    using (var stream = new FileStream(targetPath, FileMode.CreateNew))
+                    {
+                        await stream.WriteAsync(result, 0, result.Length);
+                    }
                 }
 
                 return isSucceed;

@@ -314,7 +314,7 @@ namespace DormeTix.DotNet.System.IO
                             // 手持ちの PL2303 / MAX232 チップセットを搭載している機器は、
                             // IoT-attach 以外には見つかりませんでした。
                             // すので、実際の動作での確認は不可能です。
-                            break;
+                            return true;
 
                         case Chipset.CP210x:
                             return manufacturer.Equals("Silicon Labs");
@@ -373,7 +373,8 @@ namespace DormeTix.DotNet.System.IO
                 Handshake = Handshake.None,
                 DtrEnable = true,
                 RtsEnable = true,
-                ReadTimeout = 3000
+                ReadTimeout = _readTimeout,
+                WriteTimeout = _writeTimeout
             };
 
             try
@@ -400,7 +401,7 @@ namespace DormeTix.DotNet.System.IO
 
                 return true;
             }
-            catch (global::System.IO.IOException e)
+            catch (Exception e)
             {
                 OnError?.Invoke(e.Message);
 
@@ -503,7 +504,7 @@ namespace DormeTix.DotNet.System.IO
         public byte[] Read()
         {
             var start = DateTime.Now;
-            var timeout = _connectedPort.ReadTimeout;
+            var timeout = _connectedPort?.ReadTimeout ?? 0;
 
             try
             {

@@ -140,7 +140,7 @@ namespace DormeTix.DotNet.System.IO.Ports
             }
         } // 진행중인 스캔 작업이 있는지 여부
 
-        public bool IsScanning => _scanner != null && _scanner.Status == TaskStatus.Running;
+        public bool IsScanning => _scanner != null && !_scanner.IsCompleted;
 
         public bool IsConnected => _connectedPort != null && _connectedPort.IsOpen; // Port Open 상태가 확실한지에 대한 여부
 
@@ -299,7 +299,7 @@ namespace DormeTix.DotNet.System.IO.Ports
                     ports = Directory.GetFiles("/dev/", "ttyAMA*");
                 }
 
-                return ports;
+                return ports ?? Directory.GetFiles("/dev/", "ttyUSB*");
             }
             else
             {
@@ -418,7 +418,7 @@ namespace DormeTix.DotNet.System.IO.Ports
                         return manufacturer.Equals("wch.cn");
                     case Chipset.PL2303:
                     case Chipset.MAX232:
-                        break;
+                        return true;
                 }
             }
 
@@ -515,7 +515,7 @@ namespace DormeTix.DotNet.System.IO.Ports
 
                 return true;
             }
-            catch (IOException)
+            catch (Exception)
             {
                 return false;
             }
@@ -740,8 +740,8 @@ namespace DormeTix.DotNet.System.IO.Ports
         public string ReadToString(Encoding encoding = null)
         {
             return encoding == null
-                ? Encoding.Default.GetString(Read())
-                : encoding.GetString(Read());
+                ? Encoding.Default.GetString(Read() ?? Array.Empty<byte>())
+                : encoding.GetString(Read() ?? Array.Empty<byte>());
         }
 
         public bool UseAutoRead { get; set; } = true;
