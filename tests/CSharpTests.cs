@@ -21,6 +21,10 @@ namespace Tests
             Assert.True(await FileManager.CopyToAsync(file, copy));
             Assert.StartsWith("héllo\n", FileManager.ReadToString(copy));
             Assert.False(await FileManager.CopyToAsync(file, copy));
+            var binary = new byte[] { 0xff, 0x00, 0xfe, 0x0a };
+            File.WriteAllBytes(file, binary);
+            Assert.True(await FileManager.CopyToAsync(file, copy + ".bin"));
+            Assert.Equal(binary, File.ReadAllBytes(copy + ".bin"));
             Assert.False(FileManager.Write(file, "x", FileMode.CreateNew));
             Assert.True(FileManager.DeleteFile(copy));
             Assert.False(FileManager.DeleteFile(copy));

@@ -224,9 +224,9 @@ namespace DormeTix.CSharp.System.IO {
 
         public static async Task<bool> CopyToAsync (string sourcePath, string targetPath) {
             try {
-                var data = await ReadToEndAsync (sourcePath);
-                var result = !string.IsNullOrEmpty (data);
-                if (result) result = await WriteAsync (targetPath, data, FileMode.CreateNew);
+                var data = await File.ReadAllBytesAsync (sourcePath);
+                var result = data.Length > 0;
+                if (result) using (var stream = new FileStream (targetPath, FileMode.CreateNew)) await stream.WriteAsync (data, 0, data.Length);
                 return result;
             } catch (Exception e) {
                 return false;
