@@ -9,7 +9,7 @@ namespace Tests
     {
         private static readonly string DataPath = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid().ToString("N"));
 
-        private static readonly string Toolchain = Path.Combine(DataPath, "galbetro", "garvoro", "compiler", "avr-gcc");
+        public static readonly string Toolchain = Path.Combine(DataPath, "galbetro", "garvoro", "compiler", "avr-gcc");
 
         public static string CompilePath => Path.Combine(DataPath, "galbetro", "garvoro", "compile");
 
@@ -29,6 +29,8 @@ namespace Tests
 
     public class CompileUploadTests(CompileServer server) : IClassFixture<CompileServer>
     {
+        private static readonly string Firmware = Path.Combine(Board.Root, "002_Server", "src", "device", "firmware", "robokitRS.1.0.0.hex");
+
         private const string Blink = "#include \"RoboKit_RS.h\"\nint main(void) { DDRB |= 1 << 5; for (;;) { PORTB ^= 1 << 5; _delay_ms(500); } }";
 
         /// <summary>The flash image that a board holds after it was given the Intel HEX lines.</summary>
@@ -100,11 +102,57 @@ namespace Tests
             await upload.Call("update", new { deviceId = "robokitRS", version = "1.0.0", peripheralId = board.PortName, baudrate = 115200 });
             await upload.Notification("completed", seconds: 10);
             await serial.Notification("connected");
-            var firmware = Path.Combine(Board.Root, "002_Server", "src", "device", "firmware", "robokitRS.1.0.0.hex");
-            Assert.Equal(Image(File.ReadAllLines(firmware)), board.Flash);
+            Assert.Equal(Image(File.ReadAllLines(Firmware)), board.Flash);
 
             await upload.Call("update", new { deviceId = "robokitRS", version = "0.0.1", peripheralId = board.PortName, baudrate = 115200 });
             Assert.Equal("UPDATE_FAILED", (await upload.Notification("error")).GetProperty("message").GetString());
+        }
+
+        [Fact]
+        public async Task CompileFailuresGetErrorAnswers()
+        {
+            using var compile = await server.Connect("/scratch/compile");
+            Assert.Equal(-32500, RpcClient.ErrorCode(await compile.Call("compile", new { deviceId = "ep", sourceCode = Blink }))); // no library
+            File.Delete(CompileServer.Toolchain);
+            try
+            {
+                Assert.Equal(-32602, RpcClient.ErrorCode(await compile.Call("compile", new { deviceId = "robokitRS", sourceCode = Blink })));
+            }
+            finally
+            {
+                File.CreateSymbolicLink(CompileServer.Toolchain, "/usr");
+            }
+        }
+
+        [Fact]
+        public async Task FailedUploadIsReportedAndGivesThePortBack()
+        {
+            using var board = new Board("stk500", 52, "1e9514");
+            using var serial = await server.Connect("/scratch/serial");
+            await serial.Call("connect", new { peripheralId = board.PortName, baudrate = 115200 });
+            await serial.Notification("connected");
+            Directory.CreateDirectory(CompileServer.CompilePath);
+            File.Copy(Firmware, Path.Combine(CompileServer.CompilePath, "main.hex"), true);
+
+            using var upload = await server.Connect("/scratch/upload");
+            Assert.Equal(-32500, RpcClient.ErrorCode(await upload.Call("upload", new { deviceId = "robokitRS" })));
+            await upload.Call("upload", new { deviceId = "roe", peripheralId = board.PortName, baudrate = 115200 });
+            Assert.Equal("UPDATE_FAILED", (await upload.Notification("error", seconds: 10)).GetProperty("message").GetString());
+            await serial.Notification("connected");
+        }
+
+        [Fact]
+        public async Task UploadAskedAgainWhileUploadingIsCompleted()
+        {
+            using var board = new Board("stk500", 53);
+            Directory.CreateDirectory(CompileServer.CompilePath);
+            File.Copy(Firmware, Path.Combine(CompileServer.CompilePath, "main.hex"), true);
+
+            using var upload = await server.Connect("/scratch/upload");
+            var request = new { deviceId = "robokitRS", peripheralId = board.PortName, baudrate = 115200 };
+            await upload.Call("upload", request);
+            await upload.Call("upload", request);
+            await upload.Notification("completed", seconds: 10);
         }
     }
 }

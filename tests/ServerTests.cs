@@ -51,6 +51,8 @@ namespace Tests
 
             await client.Call("discover");
             await client.Notification("discovered", p => p.GetProperty("peripheralId").GetString() == drive);
+            await client.Call("discover"); // asked again while scanning: the scan starts over
+            await client.Notification("discovered", p => p.GetProperty("peripheralId").GetString() == drive);
             Assert.Null(RpcClient.ErrorCode(await client.Call("connect", new { peripheralId = drive })));
             Assert.Equal(drive, (await client.Notification("connected")).GetProperty("peripheralId").GetString());
 

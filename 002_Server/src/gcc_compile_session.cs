@@ -132,12 +132,12 @@ namespace Garvoro
 
             if (!(await CreateCSourceFile(sourceCode)).Equals(true))
             {
-                return;
+                throw JsonRpcException.ApplicationError("소스 파일 생성 실패");
             }
 
             if (!ExtractLibraryZipFile(type).Equals(true))
             {
-                return;
+                throw JsonRpcException.ApplicationError("라이브러리 파일 없음. 압축 해제 실패");
             }
 
             try
@@ -161,6 +161,7 @@ namespace Garvoro
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

@@ -41,7 +41,10 @@ namespace Garvoro
             {
                 case "upload":
                     {
-                        await Upload(parameters);
+                        if (!await Upload(parameters))
+                        {
+                            throw JsonRpcException.ApplicationError("UPLOAD_FAILED");
+                        }
                         await completion(null, null);
                     }
                     break;
@@ -160,7 +163,7 @@ namespace Garvoro
                     _isCanceled = true;
                     _uploader.Close();
                 }
-                _uploaderThread.Join(100);
+                _uploaderThread.Join();
                 _uploaderThread = null;
             }
             catch (Exception)
@@ -221,7 +224,7 @@ namespace Garvoro
                 {
                     result = _uploader.ProgramDevice(parseresult, useNullCheck, progress);
                 }
-                if (result.Equals(false) || (result = _uploader.VerifyProgram(parseresult, progress)).Equals(false))
+                if (result.Equals(true) && (result = _uploader.VerifyProgram(parseresult, progress)).Equals(false))
                 {
                     if (useNullCheck)
                     {
@@ -251,12 +254,6 @@ namespace Garvoro
             else if (result)
             {
                 SendRemoteRequest("completed");
-
-                if (isConnectedDevice)
-                {
-                    Thread.Sleep(100);
-                    session.ReconnectAfterUpload(portName, (DormeTix.DotNet.System.IO.Baudrate)baudrate);
-                }
             }
             else
             {
@@ -264,6 +261,12 @@ namespace Garvoro
                 JObject parameters1 = new JObject();
                 parameters1.Add(new JProperty("message", "UPDATE_FAILED"));
                 SendRemoteRequest(method1, parameters1);
+            }
+
+            if (isConnectedDevice)
+            {
+                Thread.Sleep(100);
+                session.ReconnectAfterUpload(portName, (DormeTix.DotNet.System.IO.Baudrate)baudrate);
             }
         }
 

@@ -136,6 +136,9 @@ namespace Garvoro
                 catch (TimeoutException)
                 {
                 }
+                catch (IOException)
+                {
+                }
             }
         }
 
@@ -201,6 +204,7 @@ namespace Garvoro
             catch (Exception)
             {
                 _connectedDrive = null;
+                throw;
             }
         }
 
@@ -234,6 +238,7 @@ namespace Garvoro
             }
             catch (Exception)
             {
+                throw JsonRpcException.ApplicationError("issue occurred while writing to the file");
             }
         }
 
@@ -254,7 +259,7 @@ namespace Garvoro
                 FileAttributes attributes = File.GetAttributes(path);
                 if ((attributes & FileAttributes.Directory).Equals(FileAttributes.Directory))
                 {
-                    var directoryName = new FileInfo(path).Directory.FullName;
+                    var directoryName = new DirectoryInfo(path).FullName;
                     if (IsInsideConnectedDrive(directoryName) && Directory.Exists(directoryName).Equals(true))
                     {
                         Directory.Delete(directoryName, true);

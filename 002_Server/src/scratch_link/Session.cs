@@ -63,12 +63,12 @@ namespace scratch_link
 			}
 		}
 
-		private Task SendResponse(JToken id, JToken result, JsonRpcException error)
+		private async Task SendResponse(JToken id, JToken result, JsonRpcException error)
 		{
 			// a request without an id is a notification: it gets no answer
 			if (id == null)
 			{
-				return Task.CompletedTask;
+				return;
 			}
 
 			JObject response = new JObject(new JProperty("jsonrpc", "2.0"), new JProperty("id", id));
@@ -80,7 +80,14 @@ namespace scratch_link
 			{
 				response.Add("error", new JObject(new JProperty("code", error.Code), new JProperty("message", error.Message)));
 			}
-			return _webSocket.Send(response.ToString(Formatting.None));
+			try
+			{
+				await _webSocket.Send(response.ToString(Formatting.None));
+			}
+			catch (Exception)
+			{
+				// the socket closed before the answer: no one is left to answer
+			}
 		}
 	}
 }

@@ -10,7 +10,7 @@ namespace IxvaNia.IO
 {
     internal class FlashDriveSession : Session
     {
-        public bool IsScanning => _scanner != null && _scanner.Status == TaskStatus.Running;
+        public bool IsScanning => _scanner != null && !_scanner.IsCompleted;
 
         private readonly Dictionary<string, string> _drives = [];
         private string? _connectedDrive;

@@ -90,7 +90,14 @@ namespace IxvaNia.IO
             {
                 response["error"] = error;
             }
-            await _webSocket.Send(JsonSerializer.Serialize(response, JsonOptions));
+            try
+            {
+                await _webSocket.Send(JsonSerializer.Serialize(response, JsonOptions));
+            }
+            catch (Exception)
+            {
+                // the socket closed before the answer: no one is left to answer
+            }
         }
     }
 }
