@@ -259,7 +259,7 @@ namespace Garvoro
                 FileAttributes attributes = File.GetAttributes(path);
                 if ((attributes & FileAttributes.Directory).Equals(FileAttributes.Directory))
                 {
-                    var directoryName = new DirectoryInfo(path).FullName;
+                    var directoryName = path;
                     if (IsInsideConnectedDrive(directoryName) && Directory.Exists(directoryName).Equals(true))
                     {
                         Directory.Delete(directoryName, true);
