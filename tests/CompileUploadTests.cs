@@ -29,7 +29,7 @@ namespace Tests
 
     public class CompileUploadTests(CompileServer server) : IClassFixture<CompileServer>
     {
-        private static readonly string Firmware = Path.Combine(Board.Root, "002_Server", "src", "device", "firmware", "robokitRS.1.0.0.hex");
+        private static readonly string Firmware = Path.Combine(Board.Root, "src", "Server", "device", "firmware", "robokitRS.1.0.0.hex");
 
         private const string Blink = "#include \"RoboKit_RS.h\"\nint main(void) { DDRB |= 1 << 5; for (;;) { PORTB ^= 1 << 5; _delay_ms(500); } }";
 
