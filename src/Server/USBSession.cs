@@ -202,11 +202,10 @@ namespace Garvoro
             }
             catch (Exception)
             {
-                string method = "error";
                 JObject param = new JObject(
                     new JProperty("message", ErrorCode.FAILED_CONNECT.ToString())
                 );
-                SendRemoteRequest(method, param);
+                SendRemoteRequest("error", param);
             }
         }
 
@@ -229,12 +228,11 @@ namespace Garvoro
 
                 this.AddConnectedPort(this._connectedPort);
 
-                String method = "connected";
                 JObject param = new JObject(
                     new JProperty("peripheralId", portName), 
                     new JProperty("baudrate", baudrate.ToString())
                 );
-                SendRemoteRequest(method, param);
+                SendRemoteRequest("connected", param);
             }
             catch (Exception)
             {
@@ -244,11 +242,10 @@ namespace Garvoro
                 }
                 this._connectedPort = null;
 
-                string method = "error";
                 JObject param = new JObject(
                     new JProperty("message", ErrorCode.FAILED_CONNECT.ToString())
                 );
-                SendRemoteRequest(method, param);
+                SendRemoteRequest("error", param);
             }
         }
 
@@ -310,19 +307,18 @@ namespace Garvoro
             if (this._connectedPort == null) return;
             try
             {
-                byte[] _buffer = EncodingHelpers.DecodeBuffer(parameters);
-                if (_buffer != null && _buffer.Length > 0)
+                byte[] buffer = EncodingHelpers.DecodeBuffer(parameters);
+                if (buffer != null && buffer.Length > 0)
                 {
-                    this._connectedPort.Write(_buffer, 0, _buffer.Length);
+                    this._connectedPort.Write(buffer, 0, buffer.Length);
                 }
             }
             catch (Exception)
             {
-                string method = "error";
                 JObject param = new JObject(
                     new JProperty("message", ErrorCode.FAILED_SEND_DATA.ToString())
                 );
-                SendRemoteRequest(method, param);
+                SendRemoteRequest("error", param);
             }
         }
 
@@ -376,11 +372,11 @@ namespace Garvoro
 						continue;
 					}
 
-					byte[] _buffer = new byte[bytes_to_read];
-					_connectedPort.Read(_buffer, 0, _buffer.Length);
+					byte[] buffer = new byte[bytes_to_read];
+					_connectedPort.Read(buffer, 0, buffer.Length);
 
 					JObject param = new JObject();
-					EncodingHelpers.EncodeBuffer(_buffer, "base64", param);
+					EncodingHelpers.EncodeBuffer(buffer, "base64", param);
 					SendRemoteRequest("received", param);
 
 				}
@@ -388,11 +384,10 @@ namespace Garvoro
 				{
 					if (e is UnauthorizedAccessException || e is InvalidOperationException)
 					{
-						string method = "error";
 						JObject param = new JObject(
 							new JProperty("message", ErrorCode.PERIPHERAL_CONNECTION_LOST.ToString())
 						);
-						SendRemoteRequest(method, param);
+						SendRemoteRequest("error", param);
 						Close(sendMessage: false);
 						break;
                     }

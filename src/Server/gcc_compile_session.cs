@@ -130,12 +130,12 @@ namespace Garvoro
                 throw JsonRpcException.InvalidParams("소스 코드 없음");
             }
 
-            if (!(await CreateCSourceFile(sourceCode)).Equals(true))
+            if (!await CreateCSourceFile(sourceCode))
             {
                 throw JsonRpcException.ApplicationError("소스 파일 생성 실패");
             }
 
-            if (!ExtractLibraryZipFile(type).Equals(true))
+            if (!ExtractLibraryZipFile(type))
             {
                 throw JsonRpcException.ApplicationError("라이브러리 파일 없음. 압축 해제 실패");
             }
@@ -172,13 +172,13 @@ namespace Garvoro
                 return false;
             }
 
-            if ((await FileManager.TryDeleteDirectory(CompileDirectoryPath, 3, 30)).Equals(true))
+            if (await FileManager.TryDeleteDirectory(CompileDirectoryPath, 3, 30))
             {
                 Directory.CreateDirectory(CompileDirectoryPath);
 
             }
             bool isSuccess = Directory.Exists(CompileDirectoryPath);
-            if (isSuccess.Equals(true))
+            if (isSuccess)
             {
                 isSuccess = await FileManager.WriteAsync(new string[]
                     {
@@ -276,7 +276,7 @@ namespace Garvoro
 
         private void OnCompleted(StepInfo info, string msg)
         {
-            if (info == null || info.Step.Equals(CompileStep.Completed) == false)
+            if (info == null || info.Step != CompileStep.Completed)
             {
                 return;
             }
@@ -285,11 +285,10 @@ namespace Garvoro
             int maxData = UploadMaxDataSize(_currentType);
             if (_programSize <= 0)
             {
-                string method1 = "error";
-                JObject parameters1 = new JObject();
-                parameters1.Add(new JProperty("step", info.Step.ToString()));
-                parameters1.Add(new JProperty("message", ERROR.COMPILE_FAILED.ToString()));
-                SendRemoteRequest(method1, parameters1);
+                JObject parameters = new JObject();
+                parameters.Add(new JProperty("step", info.Step.ToString()));
+                parameters.Add(new JProperty("message", ERROR.COMPILE_FAILED.ToString()));
+                SendRemoteRequest("error", parameters);
             }
             else if (_programSize <= maxSize)
             {
@@ -298,12 +297,11 @@ namespace Garvoro
             else
             {
                 float percentage = (float)((Math.Truncate((float)_programSize / maxSize * 10000)) / 100);
-                string method1 = "error";
-                JObject parameters1 = new JObject();
-                parameters1.Add(new JProperty("step", info.Step.ToString()));
-                parameters1.Add(new JProperty("message", ERROR.PROGRAM_SIZE_OVERFLOW.ToString()));
-                parameters1.Add(new JProperty("percentage", percentage));
-                SendRemoteRequest(method1, parameters1);
+                JObject parameters = new JObject();
+                parameters.Add(new JProperty("step", info.Step.ToString()));
+                parameters.Add(new JProperty("message", ERROR.PROGRAM_SIZE_OVERFLOW.ToString()));
+                parameters.Add(new JProperty("percentage", percentage));
+                SendRemoteRequest("error", parameters);
             }
             CompilerClose();
 
@@ -331,28 +329,26 @@ namespace Garvoro
                         {
                             break;
                         }
-                        string method1 = "compileStep";
-                        JObject parameters1 = new JObject();
-                        parameters1.Add(new JProperty("step", info.Step.ToString()));
-                        SendRemoteRequest(method1, parameters1);
+                        JObject parameters = new JObject();
+                        parameters.Add(new JProperty("step", info.Step.ToString()));
+                        SendRemoteRequest("compileStep", parameters);
                     }
                     break;
 
                 case CompileStep.Completed:
                     {
-                        string reg = @"(\d+) bytes";
-                        if (msg.Contains("Program") && Regex.IsMatch(msg, reg))
+                        string pattern = @"(\d+) bytes";
+                        if (msg.Contains("Program") && Regex.IsMatch(msg, pattern))
                         {
-                            string pattern = Regex.Match(msg, reg).Value;
-                            pattern = pattern.Replace(" bytes", "");
-                            _programSize = int.Parse(pattern);
-                            if (int.TryParse(pattern, out _programSize).Equals(false))
+                            string size = Regex.Match(msg, pattern).Value;
+                            size = size.Replace(" bytes", "");
+                            _programSize = int.Parse(size);
+                            if (!int.TryParse(size, out _programSize))
                             {
-                                string method1 = "error";
-                                JObject parameters1 = new JObject();
-                                parameters1.Add(new JProperty("step", info.Step.ToString()));
-                                parameters1.Add(new JProperty("message", ERROR.COMPILE_FAILED.ToString()));
-                                SendRemoteRequest(method1, parameters1);
+                                JObject parameters = new JObject();
+                                parameters.Add(new JProperty("step", info.Step.ToString()));
+                                parameters.Add(new JProperty("message", ERROR.COMPILE_FAILED.ToString()));
+                                SendRemoteRequest("error", parameters);
                             }
                         }
                     }
@@ -370,11 +366,10 @@ namespace Garvoro
                 return;
             }
 
-            string method = "error";
             JObject parameters = new JObject();
             parameters.Add(new JProperty("step", info.Step.ToString()));
             parameters.Add(new JProperty("message", msg));
-            SendRemoteRequest(method, parameters);
+            SendRemoteRequest("error", parameters);
             CompilerClose();
         }
     }

@@ -99,10 +99,9 @@ namespace Garvoro
             catch (Exception)
             {
 
-                string method1 = "error";
-                JObject parameters1 = new JObject();
-                parameters1.Add(new JProperty("message", "UPDATE_FAILED"));
-                SendRemoteRequest(method1, parameters1);
+                JObject errorParameters = new JObject();
+                errorParameters.Add(new JProperty("message", "UPDATE_FAILED"));
+                SendRemoteRequest("error", errorParameters);
             }
         }
 
@@ -201,10 +200,9 @@ namespace Garvoro
 
                 Progress<double> progress = new Progress<double>(p =>
                 {
-                    string method = "progress";
                     JObject parameters = new JObject();
-                    parameters.Add(new JProperty("percentage", ((double)p * 100)));
-                    SendRemoteRequest(method, parameters);
+                    parameters.Add(new JProperty("percentage", p * 100));
+                    SendRemoteRequest("progress", parameters);
                 });
 
                 result = _uploader.EstablishSync();
@@ -224,7 +222,7 @@ namespace Garvoro
                 {
                     result = _uploader.ProgramDevice(parseresult, useNullCheck, progress);
                 }
-                if (result.Equals(true) && (result = _uploader.VerifyProgram(parseresult, progress)).Equals(false))
+                if (result && !(result = _uploader.VerifyProgram(parseresult, progress)))
                 {
                     if (useNullCheck)
                     {
@@ -257,10 +255,9 @@ namespace Garvoro
             }
             else
             {
-                string method1 = "error";
-                JObject parameters1 = new JObject();
-                parameters1.Add(new JProperty("message", "UPDATE_FAILED"));
-                SendRemoteRequest(method1, parameters1);
+                JObject parameters = new JObject();
+                parameters.Add(new JProperty("message", "UPDATE_FAILED"));
+                SendRemoteRequest("error", parameters);
             }
 
             if (isConnectedDevice)

@@ -117,7 +117,7 @@ namespace Garvoro
 
                     foreach (DriveInfo driveInfo in usbFlashDrives)
                     {
-                        if (_drives.Keys.Contains(driveInfo.Name).Equals(false))
+                        if (!_drives.Keys.Contains(driveInfo.Name))
                         {
                             _drives.Add(driveInfo.Name, driveInfo);
 
@@ -227,10 +227,9 @@ namespace Garvoro
                 {
                     return;
                 }
-                string content = Encoding.Default.GetString(data);
 
                 var directoryName = new FileInfo(path).Directory.FullName;
-                if (Directory.Exists(directoryName).Equals(false))
+                if (!Directory.Exists(directoryName))
                 {
                     Directory.CreateDirectory(directoryName);
                 }
@@ -259,10 +258,9 @@ namespace Garvoro
                 FileAttributes attributes = File.GetAttributes(path);
                 if ((attributes & FileAttributes.Directory).Equals(FileAttributes.Directory))
                 {
-                    var directoryName = path;
-                    if (IsInsideConnectedDrive(directoryName) && Directory.Exists(directoryName).Equals(true))
+                    if (IsInsideConnectedDrive(path) && Directory.Exists(path))
                     {
-                        Directory.Delete(directoryName, true);
+                        Directory.Delete(path, true);
                     }
                 }
                 else
@@ -307,10 +305,9 @@ namespace Garvoro
         {
             Disconnect();
 
-            string method = "error";
             JObject parameters = new JObject();
             parameters.Add(new JProperty("message", ErrorCode.PERIPHERAL_CONNECTION_LOST.ToString()));
-            SendRemoteRequest(method, parameters);
+            SendRemoteRequest("error", parameters);
         }
     }
 }

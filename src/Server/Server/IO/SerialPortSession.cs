@@ -161,7 +161,7 @@ namespace IxvaNia.IO
         {
             var parameters = new Dictionary<string, string>
             {
-                { "message", code.ToString() },
+                { "message", code },
             };
             await SendNotification("error", parameters);
         }
