@@ -4,22 +4,22 @@ using System.Collections.Generic;
 namespace DormeTix.CSharp.System {
     public static class Compare {
         
-        public static bool SetStruct<T> (ref T cV, T nV) where T : struct {
-            if (EqualityComparer<T>.Default.Equals(cV, nV)) return false;
-            cV = nV;
+        public static bool SetStruct<T> (ref T currentValue, T newValue) where T : struct {
+            if (EqualityComparer<T>.Default.Equals(currentValue, newValue)) return false;
+            currentValue = newValue;
             return true;
         } // static func
         
-        public static bool SetObject<T> (ref T cV, T nV) where T : class {
-            if (cV == null && nV == null) return false;
-            else if (cV != null && cV.Equals (nV)) return false;
-            cV = nV;
+        public static bool SetObject<T> (ref T currentValue, T newValue) where T : class {
+            if (currentValue == null && newValue == null) return false;
+            else if (currentValue != null && currentValue.Equals (newValue)) return false;
+            currentValue = newValue;
             return true;
         } // static func
 
-        public static bool SetObjectNonNull<T> (ref T cV, T nV) where T : class {
-            if (nV == null) return false;
-            return SetObject (ref cV, nV);
+        public static bool SetObjectNonNull<T> (ref T currentValue, T newValue) where T : class {
+            if (newValue == null) return false;
+            return SetObject (ref currentValue, newValue);
         } // func
         
     } // class

@@ -9,8 +9,7 @@ namespace DormeTix.CSharp.System {
             str = str.Replace(" ", "");
             
             try {
-                var n = int.Parse(str);
-                return n;
+                return int.Parse(str);
             } catch {
                 return 0;
             } // try catch
@@ -20,8 +19,7 @@ namespace DormeTix.CSharp.System {
             str = str.Replace(" ", "");
             
             try {
-                var n = float.Parse(str);
-                return n;
+                return float.Parse(str);
             } catch {
                 return 0;
             } // try catch

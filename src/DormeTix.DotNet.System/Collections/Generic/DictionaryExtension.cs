@@ -20,9 +20,9 @@ namespace DormeTix.DotNet.System.Collections.Generic
     public static class QueueExtension
     {
         #region Methods
-        public static bool IsNullOrEmpty<T>(this Queue<T>? dic)
+        public static bool IsNullOrEmpty<T>(this Queue<T>? queue)
         {
-            return dic == null || dic.Count == 0;
+            return queue == null || queue.Count == 0;
         }
         #endregion
     }

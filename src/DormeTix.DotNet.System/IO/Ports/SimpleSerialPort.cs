@@ -283,7 +283,6 @@ namespace DormeTix.DotNet.System.IO.Ports
             if (File.Exists(osInfoPath))
             {
                 string[] osInfo = File.ReadAllLines(osInfoPath);
-                string osName = GetValue(osInfo, "NAME");
                 string osID = GetValue(osInfo, "ID");
 
                 if (osID == "ubuntu")
@@ -671,14 +670,12 @@ namespace DormeTix.DotNet.System.IO.Ports
         {
             if (!IsConnected) return null;
 
-            byte[] buffer = null;
-
             try
             {
                 int length = _connectedPort.BytesToRead;
 
                 if (length == 0)
-                    return buffer;
+                    return null;
 
                 byte[] received = new byte[length];
                 _connectedPort.Read(received, 0, length);
@@ -694,7 +691,7 @@ namespace DormeTix.DotNet.System.IO.Ports
                 Error(ErrorCode.ReadOperationFailed);
             }
 
-            return buffer;
+            return null;
         }
 
         public byte[] Read(int length = 1)
