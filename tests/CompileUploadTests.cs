@@ -44,6 +44,17 @@ namespace Tests
             return flash;
         }
 
+        /// <summary>Intel HEX lines that fill the flash below the bootloader, so that programming takes a while.</summary>
+        private static IEnumerable<string> FullFlash()
+        {
+            for (int address = 0; address < 0x7000; address += 16)
+            {
+                var record = new byte[] { 16, (byte)(address >> 8), (byte)address, 0 }.Concat(Enumerable.Repeat((byte)0x5A, 16)).ToArray();
+                yield return ":" + Convert.ToHexString(record) + ((byte)(0x100 - record.Sum(b => b))).ToString("X2");
+            }
+            yield return ":00000001FF";
+        }
+
         private async Task<RpcClient> Compile(string sourceCode)
         {
             var client = await server.Connect("/scratch/compile");
@@ -153,6 +164,37 @@ namespace Tests
             await upload.Call("upload", request);
             await upload.Call("upload", request);
             await upload.Notification("completed", seconds: 10);
+        }
+
+        [Fact]
+        public async Task CanceledUploadIsReportedAndTheServerGoesOn()
+        {
+            Directory.CreateDirectory(CompileServer.CompilePath);
+            File.WriteAllLines(Path.Combine(CompileServer.CompilePath, "main.hex"), FullFlash());
+            var boards = Enumerable.Range(54, 4).Select(number => new Board("stk500", number)).ToArray();
+            try
+            {
+                for (int i = 0; i < 30; i++) // four sessions at once, over and over: the two closes of one port clash only now and then
+                {
+                    await Task.WhenAll(boards.Select(async board =>
+                    {
+                        using var upload = await server.Connect("/scratch/upload");
+                        await upload.Call("upload", new { deviceId = "robokitRS", peripheralId = board.PortName, baudrate = 115200 });
+                        await upload.Notification("progress", seconds: 10);
+                        Assert.Null(RpcClient.ErrorCode(await upload.Call("cancel")));
+                        await upload.Notification("canceled");
+                    }));
+                }
+            }
+            finally
+            {
+                foreach (var board in boards)
+                {
+                    board.Dispose();
+                }
+            }
+            using var check = await server.Connect("/scratch/upload");
+            Assert.Null(RpcClient.ErrorCode(await check.Call("cancel")));
         }
     }
 }

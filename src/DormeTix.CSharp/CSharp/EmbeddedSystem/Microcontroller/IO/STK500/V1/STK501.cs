@@ -22,6 +22,7 @@ namespace DormeTix.CSharp.EmbeddedSystem.Microcontroller.IO.STK500.V1 {
 
         private readonly IMCU _mcu;
         private SerialPort _port = null;
+        private readonly object _closeLock = new object();
 
         public STK501 (IMCU mcu) {
             _mcu = mcu;
@@ -40,7 +41,9 @@ namespace DormeTix.CSharp.EmbeddedSystem.Microcontroller.IO.STK500.V1 {
         } // func
 
         public void Close () {
-            _port?.Close();
+            lock (_closeLock) {
+                _port?.Close();
+            } // lock
         } // func
 
         private byte[] Send (int answerLength, params byte[] command) {
