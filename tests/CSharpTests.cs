@@ -26,6 +26,11 @@ namespace Tests
             Assert.True(await FileManager.CopyToAsync(file, copy + ".bin"));
             Assert.Equal(binary, File.ReadAllBytes(copy + ".bin"));
             Assert.False(FileManager.Write(file, "x", FileMode.CreateNew));
+            Assert.False(FileManager.Write("/dev/full", new string('x', 100000)));
+            Assert.False(await FileManager.WriteAsync("/dev/full", new string('x', 100000), FileMode.Create));
+            Assert.Equal("", FileManager.ReadToString("/proc/self/mem"));
+            Assert.DoesNotContain("/dev/full", OpenFiles());
+            Assert.DoesNotContain($"/proc/{Environment.ProcessId}/mem", OpenFiles());
             Assert.True(FileManager.DeleteFile(copy));
             Assert.False(FileManager.DeleteFile(copy));
 
@@ -35,6 +40,8 @@ namespace Tests
             await Assert.ThrowsAsync<FileNotFoundException>(() => FileManager.ReadToEndAsync(file));
             await Assert.ThrowsAsync<ArgumentException>(() => FileManager.TryDeleteDirectory(null));
         }
+
+        internal static string[] OpenFiles() => Directory.GetFileSystemEntries("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget).ToArray();
 
         [Theory]
         [InlineData("/a/b.tar.gz", "b.tar", "gz")]

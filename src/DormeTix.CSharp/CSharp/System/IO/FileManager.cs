@@ -35,12 +35,12 @@ namespace DormeTix.CSharp.System.IO {
             if (string.IsNullOrEmpty(path)) throw new ArgumentException(path);
             if (tryCount <= 0) tryCount = 1;
             
-            for (int i = 0; i <= tryCount; i++) {
+            for (int i = 0; i < tryCount; i++) {
                 try {
                     if (Directory.Exists(path)) Directory.Delete(path, true);
                     return true;
                 } catch (Exception e) {
-                    if (i < tryCount) if (delay > 0) await Task.Delay(delay);
+                    if (i < tryCount - 1) if (delay > 0) await Task.Delay(delay);
                 } // try catch
             } // for
             
@@ -149,7 +149,7 @@ namespace DormeTix.CSharp.System.IO {
 
         public static string ReadToString (string path) {
             try {
-                StreamReader sr = new StreamReader(path);
+                using StreamReader sr = new StreamReader(path);
                 string readData = sr.ReadToEnd();
                 sr.Close();
                 return readData;
@@ -193,7 +193,7 @@ namespace DormeTix.CSharp.System.IO {
             
             try {
                 // 파일 스트림 작성
-                FileStream fStream = new FileStream(path, mode);
+                using FileStream fStream = new FileStream(path, mode);
                 // 파일 스트림에 컨텐츠 작성
                 StreamWriter writer = new StreamWriter(fStream, encoding);
                 writer.WriteLine(data);
@@ -211,7 +211,7 @@ namespace DormeTix.CSharp.System.IO {
             
             try {
                 // 파일 스트림 작성
-                FileStream fStream = new FileStream(path, mode);
+                using FileStream fStream = new FileStream(path, mode);
                 // 파일 스트림에 컨텐츠 작성
                 StreamWriter writer = new StreamWriter(fStream, encoding);
                 await writer.WriteLineAsync(data);
