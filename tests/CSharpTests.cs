@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Files")]
     public class CSharpTests
     {
         [Fact]

@@ -6,6 +6,7 @@ using DormeTix.DotNet.System.IO;
 
 namespace Tests
 {
+    [Collection("Files")]
     public class DotNetSystemTests
     {
         [Fact]
@@ -113,6 +114,11 @@ namespace Tests
             Assert.False(await SimpleFileSystem.WriteAsync(file, "x", FileMode.CreateNew));
             Assert.False(SimpleFileSystem.Write(file, "x", FileMode.CreateNew));
             Assert.False(SimpleFileSystem.Write("", "x"));
+            Assert.False(SimpleFileSystem.Write("/dev/full", new string('x', 100000)));
+            Assert.False(await SimpleFileSystem.WriteAsync("/dev/full", new string('x', 100000), FileMode.Create));
+            Assert.Equal("", SimpleFileSystem.ReadToString("/proc/self/mem"));
+            Assert.DoesNotContain("/dev/full", CSharpTests.OpenFiles());
+            Assert.DoesNotContain($"/proc/{Environment.ProcessId}/mem", CSharpTests.OpenFiles());
 
             Assert.True(await SimpleFileSystem.TryDeleteDirectory(directory));
             Assert.False(SimpleFileSystem.IsExistDirectory(directory));

@@ -96,7 +96,7 @@ namespace DormeTix.DotNet.System.IO
             }
 
             // 指定回数がなくなるまで、
-            for (int i = 0; i <= tryCount; i++)
+            for (int i = 0; i < tryCount; i++)
             {
                 try
                 {
@@ -112,7 +112,7 @@ namespace DormeTix.DotNet.System.IO
                 catch (Exception)
                 {
                     // 遅延できる場合、
-                    if (i < tryCount && delay > 0)
+                    if (i < tryCount - 1 && delay > 0)
                     {
                         // 次チャレンジの前に遅延
                         await Task.Delay(delay);
@@ -363,7 +363,7 @@ namespace DormeTix.DotNet.System.IO
         {
             try
             {
-                var reader = new StreamReader(path);
+                using var reader = new StreamReader(path);
                 var result = reader.ReadToEnd();
                 reader.Close();
 
@@ -464,7 +464,7 @@ namespace DormeTix.DotNet.System.IO
 
             try
             {
-                FileStream stream = new FileStream(path, mode);
+                using FileStream stream = new FileStream(path, mode);
                 StreamWriter writer = new StreamWriter(stream, encoding);
                 writer.WriteLine(data);
                 writer.Close();
@@ -505,7 +505,7 @@ namespace DormeTix.DotNet.System.IO
 
             try
             {
-                FileStream stream = new FileStream(path, mode);
+                using FileStream stream = new FileStream(path, mode);
                 StreamWriter writer = new StreamWriter(stream, encoding);
                 await writer.WriteLineAsync(data);
                 writer.Close();
