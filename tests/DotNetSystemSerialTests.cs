@@ -132,6 +132,16 @@ namespace Tests
             Assert.True(port.Disconnect());
             Assert.True(disconnected);
             Assert.False(port.Disconnect());
+            Assert.True(port.Connect(board.PortName)); // reads again after connecting at once
+            port.Write(Data);
+            Assert.True(WaitFor(() => { lock (received) return received.Count >= 2 * Data.Length; }));
+            Assert.True(port.Disconnect());
+            port.StartScan();
+            port.StopScan();
+            port.StartScan(); // a scan asked for again while it stops goes on
+            Thread.Sleep(100);
+            Assert.True(port.IsScanning);
+            port.StopScan();
 
             // the timeout set before connecting is the one the port reads with
             var quiet = new OlderSerialPort { UseAutoRead = false, ReadTimeout = 200 };
@@ -141,6 +151,7 @@ namespace Tests
             Assert.InRange(watch.ElapsedMilliseconds, 100, 2000);
             Assert.True(quiet.Disconnect());
             Assert.Null(quiet.Read());
+            Assert.Null(quiet.ReadRange(2));
             Assert.False(quiet.Connect(board.PortName + "0"));
         }
     }

@@ -113,10 +113,9 @@ namespace DormeTix.DotNet.System.IO
             }
             else
             {
-                if (_isScanning)
-                {
-                    _scannerResetFlag = true;
-                }
+                // 停止中のスキャンも続けてリセット
+                _isScanning = true;
+                _scannerResetFlag = true;
             }
         }
 
@@ -193,10 +192,11 @@ namespace DormeTix.DotNet.System.IO
             var list = new List<string>();
 
             // デバイスのクラス GUID に紐づく PnP エンティティのコレクションを取得します。
-            var mc = new ManagementClass("Win32_PnPEntity");
+            using var mc = new ManagementClass("Win32_PnPEntity");
+            using var instances = mc.GetInstances();
 
             // コレクションから ManagementObject を取り出し、
-            foreach (var entity in mc.GetInstances().Cast<ManagementObject>())
+            foreach (var entity in instances.Cast<ManagementObject>())
             {
                 // クラス GUID を取得
                 var classGuid = entity.GetPropertyValue("ClassGuid");
@@ -209,13 +209,13 @@ namespace DormeTix.DotNet.System.IO
                 }
 
                 // デバイス ID を取得
-                var pnpDeviceId = entity.GetPropertyValue("PnpDeviceID").ToString();
+                var pnpDeviceId = entity.GetPropertyValue("PnpDeviceID")?.ToString() ?? string.Empty;
 
                 // メーカーを取得
-                var manufacturer = entity.GetPropertyValue("Manufacturer").ToString();
+                var manufacturer = entity.GetPropertyValue("Manufacturer")?.ToString();
 
                 // 説明を取得
-                var caption = entity.GetPropertyValue("Caption").ToString();
+                var caption = entity.GetPropertyValue("Caption")?.ToString() ?? string.Empty;
 
                 // デバイス ID が "USB" から始まっている
                 if (pnpDeviceId.StartsWith("USB"))
@@ -317,10 +317,10 @@ namespace DormeTix.DotNet.System.IO
                             return true;
 
                         case Chipset.CP210x:
-                            return manufacturer.Equals("Silicon Labs");
+                            return "Silicon Labs".Equals(manufacturer);
 
                         case Chipset.CH340:
-                            return manufacturer.Equals("wch.cn");
+                            return "wch.cn".Equals(manufacturer);
                     }
                 }
             }
@@ -436,8 +436,8 @@ namespace DormeTix.DotNet.System.IO
                 if (IsConnected)
                 {
                     _connectedPort.Close();
-                    _connectedPort.Dispose();
                 }
+                _connectedPort.Dispose();
 
                 if (UseAutoRead)
                 {
@@ -561,7 +561,7 @@ namespace DormeTix.DotNet.System.IO
                 {
                     read += _connectedPort.Read(bytes, read, length - read);
                 }
-                return bytes;
+                return read < length ? null : bytes;
             }
             catch (TimeoutException) { }
             catch (global::System.IO.IOException)
@@ -577,9 +577,10 @@ namespace DormeTix.DotNet.System.IO
         /// </summary>
         private void StartReader()
         {
+            // 停止中のリーダーも続けて読む
+            _isReading = true;
             if (_reader == null)
             {
-                _isReading = true;
                 _reader = Task.Run(Reader);
             }
         }

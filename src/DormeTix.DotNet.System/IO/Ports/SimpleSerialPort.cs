@@ -53,6 +53,7 @@ namespace DormeTix.DotNet.System.IO.Ports
         private bool _dtrEnable = false;
         private CancellationTokenSource _readerCancellationTokenSource = null;
         private Task _reader = null;
+        private readonly object _taskLock = new object(); // 검색/수신 작업 필드 보호
 
         private bool _scannerResetFlag = false;
         #endregion
@@ -166,31 +167,44 @@ namespace DormeTix.DotNet.System.IO.Ports
 
         public void Scan()
         {
-            if (_scanner == null)
+            lock (_taskLock)
             {
-                _scannerResetFlag = false;
-                _scannerCancellationTokenSource = new CancellationTokenSource();
-                _scanner = Task.Run(() => Scanner(_scannerCancellationTokenSource.Token));
-                _scanner.ContinueWith(t =>
+                // 중지 요청된 검색은 끝나가므로 새로 시작한다.
+                if (_scanner == null || _scannerCancellationTokenSource.IsCancellationRequested)
                 {
-                    _scannerCancellationTokenSource.Dispose();
-                    _scannerCancellationTokenSource = null;
-                    _scanner = null;
-                    Log.Show("시리얼 포트 검색이 자연스럽게 종료되어 상태를 정리했습니다.");
-                });
-            }
-            else
-            {
-                if (IsScanning)
+                    _scannerResetFlag = false;
+                    CancellationTokenSource source = _scannerCancellationTokenSource = new CancellationTokenSource();
+                    _scanner = Task.Run(() => Scanner(source.Token));
+                    _scanner.ContinueWith(t =>
+                    {
+                        lock (_taskLock)
+                        {
+                            source.Dispose();
+                            if (_scannerCancellationTokenSource == source)
+                            {
+                                _scannerCancellationTokenSource = null;
+                                _scanner = null;
+                            }
+                        }
+                        Log.Show("시리얼 포트 검색이 자연스럽게 종료되어 상태를 정리했습니다.");
+                    });
+                }
+                else
                 {
-                    _scannerResetFlag = true;
+                    if (IsScanning)
+                    {
+                        _scannerResetFlag = true;
+                    }
                 }
             }
         }
 
         public void StopScan()
         {
-            _scannerCancellationTokenSource?.Cancel();
+            lock (_taskLock)
+            {
+                _scannerCancellationTokenSource?.Cancel();
+            }
         }
         #endregion
         #region ■■■■■ Feature Method Implementation ■■■■■ ▶
@@ -405,16 +419,16 @@ namespace DormeTix.DotNet.System.IO.Ports
 
             foreach (Chipset chipset in _targetChipsets)
             {
-                bool contains = caption.Contains(chipset.ToString());
+                bool contains = caption != null && caption.Contains(chipset.ToString());
                 if (!contains)
                     continue;
 
                 switch (chipset)
                 {
                     case Chipset.CP210x:
-                        return manufacturer.Equals("Silicon Labs");
+                        return "Silicon Labs".Equals(manufacturer);
                     case Chipset.CH340:
-                        return manufacturer.Equals("wch.cn");
+                        return "wch.cn".Equals(manufacturer);
                     case Chipset.PL2303:
                     case Chipset.MAX232:
                         return true;
@@ -562,8 +576,8 @@ namespace DormeTix.DotNet.System.IO.Ports
                 if (IsConnected)
                 {
                     _connectedPort?.Close();
-                    _connectedPort?.Dispose();
                 }
+                _connectedPort?.Dispose();
 
                 _connectedPort = null;
 
@@ -747,27 +761,40 @@ namespace DormeTix.DotNet.System.IO.Ports
 
         private void StartReader()
         {
-            if (_reader == null)
+            lock (_taskLock)
             {
-                _readerCancellationTokenSource = new CancellationTokenSource();
-                _reader = Task.Run(() => Reader(_readerCancellationTokenSource.Token));
-                _reader.ContinueWith(t =>
+                // 중지 요청된 수신 작업은 끝나가므로 새로 시작한다.
+                if (_reader == null || _readerCancellationTokenSource.IsCancellationRequested)
                 {
-                    _readerCancellationTokenSource.Dispose();
-                    _readerCancellationTokenSource = null;
-                    _reader = null;
-                    Log.Show("데이터 수신 작업(Reader)이 자연스럽게 종료되어 상태를 정리했습니다.");
-                });
-            }
-            else
-            {
-                Log.Show("이미 데이터 수신 작업(Reader)이 실행 중입니다.");
+                    CancellationTokenSource source = _readerCancellationTokenSource = new CancellationTokenSource();
+                    _reader = Task.Run(() => Reader(source.Token));
+                    _reader.ContinueWith(t =>
+                    {
+                        lock (_taskLock)
+                        {
+                            source.Dispose();
+                            if (_readerCancellationTokenSource == source)
+                            {
+                                _readerCancellationTokenSource = null;
+                                _reader = null;
+                            }
+                        }
+                        Log.Show("데이터 수신 작업(Reader)이 자연스럽게 종료되어 상태를 정리했습니다.");
+                    });
+                }
+                else
+                {
+                    Log.Show("이미 데이터 수신 작업(Reader)이 실행 중입니다.");
+                }
             }
         }
 
         private void StopReader()
         {
-            _readerCancellationTokenSource?.Cancel();
+            lock (_taskLock)
+            {
+                _readerCancellationTokenSource?.Cancel();
+            }
         }
 
         private async Task Reader(CancellationToken token)
