@@ -34,6 +34,23 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ClosedSerialSessionLetsGoOfItsOwnPortOnly()
+        {
+            using var board = new Board("echo", 80);
+            using var holder = await server.Connect("/scratch/serial");
+            var connect = new { peripheralId = board.PortName, baudrate = 115200 };
+            await holder.Call("connect", connect);
+            await holder.Notification("connected");
+            using (var refused = await server.Connect("/scratch/serial"))
+            {
+                Assert.Equal(-32600, RpcClient.ErrorCode(await refused.Call("connect", connect)));
+            }
+            await Task.Delay(500); // the refused session is closed
+            using var other = await server.Connect("/scratch/serial");
+            Assert.Equal(-32600, RpcClient.ErrorCode(await other.Call("connect", connect)));
+        }
+
+        [Fact]
         public async Task FlashDriveDiscoveryEndsWithScanStopped()
         {
             using var client = await server.Connect("/scratch/flashdrive");

@@ -63,13 +63,13 @@ namespace IxvaNia.IO
 
         private async Task<object?> Connect(string methodName, JsonElement? args)
         {
-            _portName = args?.TryGetProperty("peripheralId")?.GetString();
-            if (_portName == null)
+            var portName = args?.TryGetProperty("peripheralId")?.GetString();
+            if (portName == null)
             {
                 throw JsonRpc2Error.InvalidParams("connect request must include peripheralId").ToException();
             }
 
-            if ((ConnectedPorts.ContainsKey(_portName) && ConnectedPorts[_portName]._simpleSerialPort.IsConnected)
+            if ((ConnectedPorts.ContainsKey(portName) && ConnectedPorts[portName]._simpleSerialPort.IsConnected)
                 || _simpleSerialPort.IsConnected)
             {
                 throw JsonRpc2Error.InvalidRequest("cannot connect when already connected").ToException();
@@ -77,6 +77,7 @@ namespace IxvaNia.IO
 
             int baudrate = (args?.TryGetProperty("baudrate")?.GetInt32()).Value;
 
+            _portName = portName;
             _simpleSerialPort.DtrEnable = true;
             await Task.Run(() => _simpleSerialPort.Connect(_portName, baudrate));
 
