@@ -69,7 +69,7 @@ namespace IxvaNia.IO
                 throw JsonRpc2Error.InvalidParams("connect request must include peripheralId").ToException();
             }
 
-            if ((ConnectedPorts.ContainsKey(portName) && ConnectedPorts[portName]._simpleSerialPort.IsConnected)
+            if ((GetConnectedSession(portName)?._simpleSerialPort.IsConnected ?? false)
                 || _simpleSerialPort.IsConnected)
             {
                 throw JsonRpc2Error.InvalidRequest("cannot connect when already connected").ToException();
@@ -113,7 +113,7 @@ namespace IxvaNia.IO
 
         private async void OnDiscovered(string peripheralId)
         {
-            if (!ConnectedPorts.ContainsKey(peripheralId))
+            if (GetConnectedSession(peripheralId) == null)
             {
                 var parameters = new DiscoveredPeripheral
                 {
@@ -169,23 +169,32 @@ namespace IxvaNia.IO
 
         private void AddConnectedPort()
         {
-            if (!string.IsNullOrEmpty(_portName) && !ConnectedPorts.ContainsKey(_portName))
+            lock (ConnectedPorts)
             {
-                ConnectedPorts.Add(_portName, this);
+                if (!string.IsNullOrEmpty(_portName) && !ConnectedPorts.ContainsKey(_portName))
+                {
+                    ConnectedPorts.Add(_portName, this);
+                }
             }
         }
 
         private void RemoveConnectedPort()
         {
-            if (!string.IsNullOrEmpty(_portName) && ConnectedPorts.ContainsKey(_portName))
+            lock (ConnectedPorts)
             {
-                ConnectedPorts.Remove(_portName);
+                if (!string.IsNullOrEmpty(_portName) && ConnectedPorts.ContainsKey(_portName))
+                {
+                    ConnectedPorts.Remove(_portName);
+                }
             }
         }
 
         public static SerialPortSession GetConnectedSession(string portName)
         {
-            return string.IsNullOrEmpty(portName) || !ConnectedPorts.ContainsKey(portName) ? null : ConnectedPorts[portName];
+            lock (ConnectedPorts)
+            {
+                return string.IsNullOrEmpty(portName) || !ConnectedPorts.ContainsKey(portName) ? null : ConnectedPorts[portName];
+            }
         }
 
         public void DisconnectForUpload()
