@@ -75,6 +75,7 @@ namespace Tests
 
             Assert.Null(RpcClient.ErrorCode(await client.Call("write", new { path = "project/main.txt", message = "aGk=", encoding = "base64" })));
             Assert.Equal("hi"u8.ToArray(), File.ReadAllBytes(Path.Combine(drive, "project", "main.txt")));
+            Assert.Equal(-32602, RpcClient.ErrorCode(await client.Call("delete", new { path = "project/main.txt", type = "folder" })));
             Assert.True((await client.Call("delete", new { path = "project/main.txt", type = "file" })).GetProperty("result").GetBoolean());
             Assert.True((await client.Call("delete", new { path = "project", type = "directory" })).GetProperty("result").GetBoolean());
             Assert.Empty(Directory.GetFileSystemEntries(drive));

@@ -313,7 +313,7 @@ namespace IxvaNia.IO
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex) when (ex is not JsonRpc2Exception)
             {
                 throw JsonRpc2Error.ApplicationError("issue occurred while deleting the file or folder").ToException();
             }
