@@ -3,6 +3,7 @@ using DormeTix.DotNet.System;
 using IxvaNia.Extensions;
 using IxvaNia.IO.Bundle;
 using IxvaNia.JsonRpc;
+using System.Collections.Concurrent;
 using System.Text.Json;
 using DriveType = System.IO.DriveType;
 
@@ -12,7 +13,7 @@ namespace IxvaNia.IO
     {
         public bool IsScanning => _scanner != null && !_scanner.IsCompleted;
 
-        private readonly Dictionary<string, string> _drives = [];
+        private readonly ConcurrentDictionary<string, string> _drives = [];
         private string? _connectedDrive;
         private string? _connectedDriveRoot;
         private bool _scannerResetFlag = false;
@@ -127,7 +128,7 @@ namespace IxvaNia.IO
                     {
                         if (!_drives.ContainsKey(drive.PeripheralId))
                         {
-                            _drives.Add(drive.PeripheralId, drive.Name);
+                            _drives.TryAdd(drive.PeripheralId, drive.Name);
                             await SendNotification("discovered", drive);
                         }
                     }
