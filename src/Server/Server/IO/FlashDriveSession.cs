@@ -194,14 +194,17 @@ namespace IxvaNia.IO
 
         private void TryConnectUsbDrive(string path)
         {
-            _driveWatcherTokenSource = new CancellationTokenSource();
+            var tokenSource = _driveWatcherTokenSource = new CancellationTokenSource();
 
-            Task.Run(() => DriveWatcher(path, _driveWatcherTokenSource.Token)
+            Task.Run(() => DriveWatcher(path, tokenSource.Token)
             .ContinueWith((t) =>
             {
-                _driveWatcherTokenSource.Dispose();
-                _driveWatcherTokenSource = null;
-                _connectedDrive = null;
+                tokenSource.Dispose();
+                if (_driveWatcherTokenSource == tokenSource)
+                {
+                    _driveWatcherTokenSource = null;
+                    _connectedDrive = null;
+                }
             }));
         }
 
