@@ -350,6 +350,7 @@ namespace IxvaNia.IO
             }
             catch (Exception)
             {
+                await SendNotification("error", new Dictionary<string, string> { { "message", ErrorCode.PeripheralConnectionLost.ToString() } });
             }
         }
     }
