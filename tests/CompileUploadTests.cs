@@ -84,6 +84,16 @@ namespace Tests
         }
 
         [Fact]
+        public async Task SessionsCompilingAtOnceAllComplete()
+        {
+            await Task.WhenAll(Enumerable.Range(0, 3).Select(async _ =>
+            {
+                using var compile = await Compile(Blink);
+                await compile.Notification("completed");
+            }));
+        }
+
+        [Fact]
         public async Task ProgramOverTheUploadSizeIsRefused()
         {
             using var compile = await Compile("#include \"RoboKit_RS.h\"\n#include <avr/pgmspace.h>\n"

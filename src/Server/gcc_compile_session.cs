@@ -25,6 +25,7 @@ namespace Garvoro
         public static readonly string NAME_MAIN = "main";
 
         private static string _compileDirectoryPath = null;
+        private static readonly SemaphoreSlim _compileDirectoryLock = new SemaphoreSlim(1, 1);
         private string _avrDirectoryPath = null;
 
         private DeviceType _currentType = DeviceType.robokitRS;
@@ -130,38 +131,46 @@ namespace Garvoro
                 throw JsonRpcException.InvalidParams("소스 코드 없음");
             }
 
-            if (!await CreateCSourceFile(sourceCode))
-            {
-                throw JsonRpcException.ApplicationError("소스 파일 생성 실패");
-            }
-
-            if (!ExtractLibraryZipFile(type))
-            {
-                throw JsonRpcException.ApplicationError("라이브러리 파일 없음. 압축 해제 실패");
-            }
-
+            await _compileDirectoryLock.WaitAsync();
             try
             {
-                CompilerClose();
-
-                _compiler = new AVRCompiler()
+                if (!await CreateCSourceFile(sourceCode))
                 {
-                    OnCompleted = OnCompleted,
-                    OnOutputDataReceived = OnOutputDataReceived,
-                    OnErrorDataReceived = OnErrorDataReceived
-                };
-                _compiler.AVRDirectoryPath = AVRDirectoryPath;
-                if (!_compiler.IsExistAVRProcFile() && !_compiler.ExtractAVRProcZipFile())
-                {
-                    throw JsonRpcException.InvalidParams("AVR GCC 파일 없음. 복사 실패");
+                    throw JsonRpcException.ApplicationError("소스 파일 생성 실패");
                 }
-                _programSize = 0;
-                _currentType = type;
-                await _compiler.CompileAsync(GetCompileInfo(type));
+
+                if (!ExtractLibraryZipFile(type))
+                {
+                    throw JsonRpcException.ApplicationError("라이브러리 파일 없음. 압축 해제 실패");
+                }
+
+                try
+                {
+                    CompilerClose();
+
+                    _compiler = new AVRCompiler()
+                    {
+                        OnCompleted = OnCompleted,
+                        OnOutputDataReceived = OnOutputDataReceived,
+                        OnErrorDataReceived = OnErrorDataReceived
+                    };
+                    _compiler.AVRDirectoryPath = AVRDirectoryPath;
+                    if (!_compiler.IsExistAVRProcFile() && !_compiler.ExtractAVRProcZipFile())
+                    {
+                        throw JsonRpcException.InvalidParams("AVR GCC 파일 없음. 복사 실패");
+                    }
+                    _programSize = 0;
+                    _currentType = type;
+                    await _compiler.CompileAsync(GetCompileInfo(type));
+                }
+                catch (Exception)
+                {
+                    throw;
+                }
             }
-            catch (Exception)
+            finally
             {
-                throw;
+                _compileDirectoryLock.Release();
             }
         }
 
