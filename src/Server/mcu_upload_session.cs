@@ -157,10 +157,11 @@ namespace Garvoro
             }
             try
             {
-                if (_uploader != null)
+                STK501 uploader = _uploader;
+                if (uploader != null)
                 {
                     _isCanceled = true;
-                    _uploader.Close();
+                    uploader.Close();
                 }
                 _uploaderThread.Join();
                 _uploaderThread = null;
