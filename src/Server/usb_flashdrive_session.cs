@@ -272,6 +272,7 @@ namespace Garvoro
             }
             catch (Exception)
             {
+                throw JsonRpcException.ApplicationError("issue occurred while deleting the file or folder");
             }
         }
 
