@@ -162,7 +162,7 @@ namespace Garvoro
             _isScanning = false;
             try
             {
-                _discoverThread.Join(500);
+                _discoverThread.Join();
             }
             catch (Exception)
             {
