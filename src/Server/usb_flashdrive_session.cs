@@ -297,6 +297,7 @@ namespace Garvoro
             if (_removeWatcher != null)
             {
                 _removeWatcher.Stop();
+                _removeWatcher.Dispose();
                 _removeWatcher = null;
             }
         }
