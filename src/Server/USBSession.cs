@@ -218,6 +218,7 @@ namespace Garvoro
                     Handshake = Handshake.None,
                     DtrEnable = true,
                     RtsEnable = true,
+                    ReadTimeout = 50,
                     WriteTimeout = 50
                 };
                 this._connectedPort.Open(); //this line will raise IOException, if the port is being used by another program
