@@ -166,7 +166,7 @@ namespace Garvoro
                 object hclass = mo.GetPropertyValue("ClassGuid");
                 if (hclass == null || hclass.ToString().ToUpper() != "{4D36E978-E325-11CE-BFC1-08002BE10318}")
                     continue;
-                String MFG = mo.GetPropertyValue("Manufacturer").ToString();
+                String MFG = mo.GetPropertyValue("Manufacturer")?.ToString() ?? "";
                 if
                 (
                     (MFG.Contains(USBSession.MANUFACTURER_SILICON_LABS) == false) &&
@@ -176,8 +176,8 @@ namespace Garvoro
                     continue;
                 String deviceId = mo.GetPropertyValue("PnpDeviceID").ToString();
                 String strRegistryPath = String.Format("HKEY_LOCAL_MACHINE\\System\\CurrentControlSet\\Enum\\{0}\\Device Parameters", deviceId);
-                String port = Microsoft.Win32.Registry.GetValue(strRegistryPath, "PortName", "").ToString();
-                if (!outPorts.Contains(port))
+                String port = Microsoft.Win32.Registry.GetValue(strRegistryPath, "PortName", "")?.ToString();
+                if (port != null && !outPorts.Contains(port))
                 {
                     outPorts.Add(port);
                 }
