@@ -135,7 +135,10 @@ namespace Garvoro
                     foreach (String newPort in found)
                     {
                         if (_ports.Contains(newPort)) continue;
-                        if (ConnectedPorts.ContainsKey(newPort)) continue;
+                        lock (ConnectedPorts)
+                        {
+                            if (ConnectedPorts.ContainsKey(newPort)) continue;
+                        }
 
                         _ports.Add(newPort);
 
@@ -277,18 +280,21 @@ namespace Garvoro
             if (port == null || false == port.IsOpen) return;
 
             string portName = port.PortName;
-            if (ConnectedPorts.ContainsKey(portName))
+            lock (ConnectedPorts)
             {
-                if (ConnectedPorts[portName] != null)
+                if (ConnectedPorts.ContainsKey(portName))
                 {
-                    ConnectedPorts[portName].Close();
+                    if (ConnectedPorts[portName] != null)
+                    {
+                        ConnectedPorts[portName].Close();
+                    }
+                    ConnectedPorts[portName] = port;
+                    ConnectedPortSession[portName] = this;
+                } else
+                {
+                    ConnectedPorts.Add(portName, port);
+                    ConnectedPortSession.Add(portName, this);
                 }
-                ConnectedPorts[portName] = port;
-                ConnectedPortSession[portName] = this;
-            } else
-            {
-                ConnectedPorts.Add(portName, port);
-                ConnectedPortSession.Add(portName, this);
             }
         }
 
@@ -296,10 +302,13 @@ namespace Garvoro
         {
             if (port == null) return;
             string portName = port.PortName;
-            if (ConnectedPorts.ContainsKey(portName))
+            lock (ConnectedPorts)
             {
-                ConnectedPorts.Remove(portName);
-                ConnectedPortSession.Remove(portName);
+                if (ConnectedPorts.ContainsKey(portName))
+                {
+                    ConnectedPorts.Remove(portName);
+                    ConnectedPortSession.Remove(portName);
+                }
             }
         }
 
