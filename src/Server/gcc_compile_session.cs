@@ -144,29 +144,26 @@ namespace Garvoro
                     throw JsonRpcException.ApplicationError("라이브러리 파일 없음. 압축 해제 실패");
                 }
 
-                try
-                {
-                    CompilerClose();
+                CompilerClose();
 
-                    _compiler = new AVRCompiler()
-                    {
-                        OnCompleted = OnCompleted,
-                        OnOutputDataReceived = OnOutputDataReceived,
-                        OnErrorDataReceived = OnErrorDataReceived
-                    };
-                    _compiler.AVRDirectoryPath = AVRDirectoryPath;
-                    if (!_compiler.IsExistAVRProcFile() && !_compiler.ExtractAVRProcZipFile())
-                    {
-                        throw JsonRpcException.InvalidParams("AVR GCC 파일 없음. 복사 실패");
-                    }
-                    _programSize = 0;
-                    _currentType = type;
-                    await _compiler.CompileAsync(GetCompileInfo(type));
-                }
-                catch (Exception)
+                _compiler = new AVRCompiler()
                 {
-                    throw;
+                    OnCompleted = OnCompleted,
+                    OnOutputDataReceived = OnOutputDataReceived,
+                    OnErrorDataReceived = OnErrorDataReceived
+                };
+                _compiler.AVRDirectoryPath = AVRDirectoryPath;
+                if (!_compiler.IsExistAVRProcFile() && !_compiler.ExtractAVRProcZipFile())
+                {
+                    throw JsonRpcException.InvalidParams("AVR GCC 파일 없음. 복사 실패");
                 }
+                _programSize = 0;
+                _currentType = type;
+                await _compiler.CompileAsync(GetCompileInfo(type));
+            }
+            catch (Exception)
+            {
+                throw;
             }
             finally
             {
