@@ -126,9 +126,8 @@ namespace IxvaNia.IO
 
                     foreach (var drive in discoveredDrives)
                     {
-                        if (!_drives.ContainsKey(drive.PeripheralId))
+                        if (_drives.TryAdd(drive.PeripheralId, drive.Name))
                         {
-                            _drives.TryAdd(drive.PeripheralId, drive.Name);
                             await SendNotification("discovered", drive);
                         }
                     }
